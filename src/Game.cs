@@ -71,12 +71,13 @@ namespace ServerLogic
             // stays null while the creator is still registered.
             if (curID.Id == 0)
             {
-                FileStream file = new FileStream("maps\\test.map", FileMode.Open, FileAccess.Read, FileShare.Read);
+                FileStream file = new FileStream("maps/test.map", FileMode.Open, FileAccess.Read, FileShare.Read);
                 MapOfTheGame = _serializer.Deserialize<Map>(file);
 
                 var answer = new ChooseGameConfirm();
 
                 GamersInfo.Add(new GamerInfo() { Id = user.UserID, Login = user.UserName, Money = 30 });
+                user.UserMoney = MONEYUSER;
 
 
 
@@ -136,6 +137,7 @@ namespace ServerLogic
         
             var gamer = new GamerInfo() { Id = newUser.UserID, Money = 30, Login = newUser.UserName };
             GamersInfo.Add(gamer);
+            newUser.UserMoney = MONEYUSER;
             // Count-1 leaves out the newcomer, so only the players already present are told about
             // the join.
             for (int i = 0; i < ListOfTheUsers.Count-1; i++)

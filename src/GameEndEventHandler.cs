@@ -1,0 +1,4 @@
+namespace ServerLogic
+{
+    delegate void GameEndEventHandler(Game game);
+}

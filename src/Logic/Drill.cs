@@ -1,0 +1,9 @@
+using ProtoBuf;
+
+namespace Logic
+{
+    [ProtoContract]
+    class Drill
+    {
+    }
+}

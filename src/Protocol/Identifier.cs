@@ -1,0 +1,11 @@
+using ProtoBuf;
+
+namespace Protocol
+{
+    [ProtoContract]
+    class Identifier
+    {
+        [ProtoMember(1)]
+        public int Id { get; set; }
+    }
+}
