@@ -172,6 +172,9 @@ namespace ServerLogic
         {
             deletedUser.OnPackageReceived -= UserOnPackageReceived;
             deletedUser.UserGame = null;
+            int index = ListOfTheUsers.IndexOf(deletedUser);
+            if (index >= 0 && index < currentUS)
+                currentUS--;
             ListOfTheUsers.Remove(deletedUser);
             // When the last user leaves, game-end fires and no cleanup messages are sent.
             if (ListOfTheUsers.Count > 0)
@@ -202,20 +205,19 @@ namespace ServerLogic
                         }
                     }
                 }
-                // If the leaving player held the turn, it passes to whoever now sits at
-                // currentUS+1. Removing a player from the list shifts the later ones down by one,
-                // so after the removal that index may skip a player.
+                // If the leaving player held the turn, it passes to the one who followed them.
+                // Removing a player from the list shifts the later ones down by one, so that
+                // player now sits at currentUS.
                 if (CurrentPlayer == deletedUser.UserID)
                 {
                 
-                    if (currentUS >= ListOfTheUsers.Count-1)
+                    if (currentUS >= ListOfTheUsers.Count)
                     {
                         CurrentPlayer = ListOfTheUsers[0].UserID;
                         currentUS = 0;
                     }
                     else
                     {
-                        currentUS++;
                         CurrentPlayer = ListOfTheUsers[currentUS].UserID;
                     }
                     for(int i =0; i< ListOfTheUsers.Count; i++)
@@ -260,6 +262,9 @@ namespace ServerLogic
                                             us.Send(Command.UserDisconnect, _serializer.Serialize(new Identifier() { Id = i }));
                                         }
                                         GamersInfo.Remove(GamersInfo.Find(gam => gam.Id == i));
+                                        int index = ListOfTheUsers.FindIndex(ff => ff.UserID == i);
+                                        if (index >= 0 && index < currentUS)
+                                            currentUS--;
                                         ListOfTheUsers.Remove(ListOfTheUsers.Find(ff => ff.UserID == i));
                                     }
                         }
@@ -457,7 +462,13 @@ namespace ServerLogic
                      case Command.TileLevelDown:
                      {
                          var data = _serializer.Deserialize<Location>(e.Data);
-                         TileLevelDown(data.X, data.Y, user.UserID);
+                         if (TileLevelDown(data.X, data.Y, user.UserID))
+                         {
+                             foreach (var us in ListOfTheUsers)
+                             {
+                                 us.Send(Command.TileLevelDown, e.Data);
+                             }
+                         }
                          CheckEndOFGame();
                          break;
                      }
@@ -831,7 +842,7 @@ namespace ServerLogic
                 // that reaches 0 loses its owner.
                 if (i % 2 == 0)
                 {
-                    if (i > 0 && MapOfTheGame.GetTile(i - 1, j - 1).LevelOfTheTile > 0)
+                    if (IsOnMap(i - 1, j - 1) && MapOfTheGame.GetTile(i - 1, j - 1).LevelOfTheTile > 0)
                     {
                         MapOfTheGame.GetTile(i - 1, j - 1).LevelOfTheTile -= 1;
                         if (MapOfTheGame.GetTile(i - 1, j - 1).LevelOfTheTile == 0)
@@ -840,7 +851,7 @@ namespace ServerLogic
                         }
                         asd.UserMoney += 2;
                     }
-                    if (i > 0 && MapOfTheGame.GetTile(i - 1, j).LevelOfTheTile > 0)
+                    if (IsOnMap(i - 1, j) && MapOfTheGame.GetTile(i - 1, j).LevelOfTheTile > 0)
                     {
                         MapOfTheGame.GetTile(i - 1, j).LevelOfTheTile -= 1;
                         if (MapOfTheGame.GetTile(i - 1, j).LevelOfTheTile == 0)
@@ -849,7 +860,7 @@ namespace ServerLogic
                         }
                         asd.UserMoney += 2;
                     }
-                    if (j > 0 && MapOfTheGame.GetTile(i, j - 1).LevelOfTheTile > 0)
+                    if (IsOnMap(i, j - 1) && MapOfTheGame.GetTile(i, j - 1).LevelOfTheTile > 0)
                     {
                         MapOfTheGame.GetTile(i, j - 1).LevelOfTheTile -= 1;
                         if (MapOfTheGame.GetTile(i, j - 1).LevelOfTheTile == 0)
@@ -858,7 +869,7 @@ namespace ServerLogic
                         }
                         asd.UserMoney += 2;
                     }
-                    if (j < MapOfTheGame.WidthOfTheMap && MapOfTheGame.GetTile(i, j + 1).LevelOfTheTile > 0)
+                    if (IsOnMap(i, j + 1) && MapOfTheGame.GetTile(i, j + 1).LevelOfTheTile > 0)
                     {
                         MapOfTheGame.GetTile(i, j + 1).LevelOfTheTile -= 1;
                         if (MapOfTheGame.GetTile(i, j+1).LevelOfTheTile == 0)
@@ -867,7 +878,7 @@ namespace ServerLogic
                         }
                         asd.UserMoney += 2;
                     }
-                    if (i < MapOfTheGame.LengthOfTheMap && MapOfTheGame.GetTile(i + 1, j - 1).LevelOfTheTile > 0)
+                    if (IsOnMap(i + 1, j - 1) && MapOfTheGame.GetTile(i + 1, j - 1).LevelOfTheTile > 0)
                     {
                         MapOfTheGame.GetTile(i + 1, j - 1).LevelOfTheTile -= 1;
                         if (MapOfTheGame.GetTile(i + 1, j - 1).LevelOfTheTile == 0)
@@ -876,7 +887,7 @@ namespace ServerLogic
                         }
                         asd.UserMoney += 2;
                     }
-                    if (i < MapOfTheGame.LengthOfTheMap && MapOfTheGame.GetTile(i + 1, j).LevelOfTheTile > 0)
+                    if (IsOnMap(i + 1, j) && MapOfTheGame.GetTile(i + 1, j).LevelOfTheTile > 0)
                     {
                         MapOfTheGame.GetTile(i + 1, j).LevelOfTheTile -= 1;
                         if (MapOfTheGame.GetTile(i + 1, j).LevelOfTheTile == 0)
@@ -888,7 +899,7 @@ namespace ServerLogic
                 }
                 else
                 {
-                    if (i > 0 && MapOfTheGame.GetTile(i - 1, j).LevelOfTheTile > 0)
+                    if (IsOnMap(i - 1, j) && MapOfTheGame.GetTile(i - 1, j).LevelOfTheTile > 0)
                     {
                         MapOfTheGame.GetTile(i - 1, j).LevelOfTheTile -= 1;
                         if (MapOfTheGame.GetTile(i-1, j).LevelOfTheTile == 0)
@@ -897,7 +908,7 @@ namespace ServerLogic
                         }
                         asd.UserMoney += 2;
                     }
-                    if (i > 0 && MapOfTheGame.GetTile(i-1, j+1).LevelOfTheTile > 0)
+                    if (IsOnMap(i-1, j+1) && MapOfTheGame.GetTile(i-1, j+1).LevelOfTheTile > 0)
                     {
                         MapOfTheGame.GetTile(i - 1, j + 1).LevelOfTheTile -= 1;
                         if (MapOfTheGame.GetTile(i-1, j+1).LevelOfTheTile == 0)
@@ -906,7 +917,7 @@ namespace ServerLogic
                         }
                         asd.UserMoney += 2;
                     }
-                    if (j > 0 && MapOfTheGame.GetTile(i, j - 1).LevelOfTheTile > 0)
+                    if (IsOnMap(i, j - 1) && MapOfTheGame.GetTile(i, j - 1).LevelOfTheTile > 0)
                     {
                         MapOfTheGame.GetTile(i, j - 1).LevelOfTheTile -= 1;
                         if (MapOfTheGame.GetTile(i, j-1).LevelOfTheTile == 0)
@@ -915,7 +926,7 @@ namespace ServerLogic
                         }
                         asd.UserMoney += 2;
                     }
-                    if (j < MapOfTheGame.WidthOfTheMap && MapOfTheGame.GetTile(i, j + 1).LevelOfTheTile > 0)
+                    if (IsOnMap(i, j + 1) && MapOfTheGame.GetTile(i, j + 1).LevelOfTheTile > 0)
                     {
                         MapOfTheGame.GetTile(i, j + 1).LevelOfTheTile -= 1;
                         if (MapOfTheGame.GetTile(i, j+1).LevelOfTheTile == 0)
@@ -924,7 +935,7 @@ namespace ServerLogic
                         }
                         asd.UserMoney += 2;
                     }
-                    if (i < MapOfTheGame.LengthOfTheMap && MapOfTheGame.GetTile(i + 1, j).LevelOfTheTile > 0)
+                    if (IsOnMap(i + 1, j) && MapOfTheGame.GetTile(i + 1, j).LevelOfTheTile > 0)
                     {
                         MapOfTheGame.GetTile(i + 1, j).LevelOfTheTile -= 1;
                         if (MapOfTheGame.GetTile(i+1, j).LevelOfTheTile == 0)
@@ -933,7 +944,7 @@ namespace ServerLogic
                         }
                         asd.UserMoney += 2;
                     }
-                    if (i < MapOfTheGame.LengthOfTheMap && MapOfTheGame.GetTile(i+1, j+1).LevelOfTheTile > 0)
+                    if (IsOnMap(i+1, j+1) && MapOfTheGame.GetTile(i+1, j+1).LevelOfTheTile > 0)
                     {
                         MapOfTheGame.GetTile(i+1, j+1).LevelOfTheTile -= 1;
                         if (MapOfTheGame.GetTile(i+1, j+1).LevelOfTheTile == 0)
