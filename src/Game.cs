@@ -73,6 +73,7 @@ namespace ServerLogic
             {
                 FileStream file = new FileStream("maps/test.map", FileMode.Open, FileAccess.Read, FileShare.Read);
                 MapOfTheGame = _serializer.Deserialize<Map>(file);
+                file.Close();
 
                 var answer = new ChooseGameConfirm();
 
@@ -157,16 +158,36 @@ namespace ServerLogic
 
             // Five joined players start the game without waiting for everyone to be ready.
             if (ListOfTheUsers.Count == 5)
+            {
+                foreach (var x in ListOfTheUsers)
+                {
+                    x.Send(Command.GameStart, new byte[0]);
+                }
                 FireGameStart();
+                IsStarted = true;
+                timer.Stop();
+            }
             
 
           
         }
         void t_Elapsed(object sender, ElapsedEventArgs e)
         {
-            // time tops out at 20. The ready check below treats exactly 20 as the end of the wait.
+            // time tops out at 20. The ready check below treats exactly 20 as the end of the wait;
+            // users who were all ready before it ends get the game started here.
             if (time<20)
                 time++;
+            if (time == 20 && ListOfTheUsers.Count > 0 && ListOfTheUsers.TrueForAll(us => us.IsReady))
+            {
+                foreach (var x in ListOfTheUsers)
+                {
+                    x.Send(Command.GameStart, new byte[0]);
+                }
+                FireGameStart();
+                IsStarted = true;
+                timer.Stop();
+                time = 0;
+            }
         }
         public void DeletePlayer(User deletedUser)
         {
@@ -271,11 +292,11 @@ namespace ServerLogic
             
             }
             // Two or fewer distinct owners means at most one player plus the unowned marker. The
-            // game ends, and CurrentPlayer is set to 5 so that the remaining users' turn-gated
-            // commands stop matching.
+            // game ends, and CurrentPlayer is set to 0, which no user has, so that the remaining
+            // users' turn-gated commands stop matching.
             if (res.Count <= 2)
             {
-                CurrentPlayer = 5;
+                CurrentPlayer = 0;
                 timer.Stop();
                 foreach (var x in ListOfTheUsers)
                 {
@@ -291,7 +312,7 @@ namespace ServerLogic
             User user = sender as User;
             Console.WriteLine("User " + user.UserName + " send data: " + e.Command.ToString() +" "+ user.UserID);
 
-            if (e.Command == Command.UserIsReady)
+            if (e.Command == Command.UserIsReady && !IsStarted)
             {
                 // The game starts once MaxPlayers are ready. Otherwise it starts only after the
                 // 20-second wait, and only if every present user is ready.

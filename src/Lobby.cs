@@ -41,10 +41,13 @@ namespace ServerLogic
                     if (game != null)
                     {
                         user.UserID = game.ListOfTheUsers.Max(us => us.UserID) + 1;
-                        game.AddNewPlayer(user);
+                        // The joiner gets the game before AddNewPlayer, which starts it when five
+                        // have joined.
                         var answer = new ChooseGameConfirm() { Map = _serializer.Serialize(game.MapOfTheGame) };
                         answer.Gamers.AddRange(game.GamersInfo);
+                        answer.Gamers.Add(new GamerInfo() { Id = user.UserID, Login = user.UserName, Money = Game.MONEYUSER });
                         user.Send(Command.ChooseGameConfirm, _serializer.Serialize(answer));
+                        game.AddNewPlayer(user);
                     }
                 }
             }

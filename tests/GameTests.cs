@@ -1,4 +1,5 @@
 using System.IO;
+using System.Threading;
 using Logic;
 using Protocol;
 using Server.Network;
@@ -66,6 +67,18 @@ namespace Server.Tests
         {
             bool teleport = false;
             return game.MoveUnits(x1, y1, x2, y2, count, userID, ref teleport);
+        }
+
+        [Fact]
+        public void AllPresentAndReadyBeforeTheWaitEndsStartWhenItEnds()
+        {
+            game.MapOfTheGame.MaxPlayers = 3;
+            clientOne.Send(Command.UserIsReady);
+            clientTwo.Send(Command.UserIsReady);
+            SpinWait.SpinUntil(() => one.IsReady && two.IsReady, 5000);
+            game.timer.Interval = 1;
+            clientOne.Receive(Command.GameStart);
+            clientTwo.Receive(Command.GameStart);
         }
 
         [Fact]

@@ -73,23 +73,33 @@ namespace Server.Tests
         }
 
         [Fact]
-        public void JoinTellsEveryoneAndFiveCloseTheGame()
+        public void JoinTellsEveryoneAndFiveStartAndCloseTheGame()
         {
             int port = TestServer.Start();
             var one = TestServer.LogIn(port, "one");
             TestServer.Choose(one, 0);
-            var answer = TestServer.Choose(TestServer.LogIn(port, "two"), 1);
+            var two = TestServer.LogIn(port, "two");
+            var answer = TestServer.Choose(two, 1);
             Assert.Equal(new[] { 1, 2 }, answer.Gamers.Select(g => g.Id));
             Assert.Equal(30, answer.Gamers[1].Money);
             Assert.NotNull(Client.Serializer.Deserialize<Map>(answer.Map).GetTile(4, 4).Barrak);
             Assert.Equal("two", one.Receive<GamerInfo>(Command.AddGamerConfirm).Login);
             for (int i = 3; i <= 5; i++)
             {
-                TestServer.Choose(TestServer.LogIn(port, "player" + i), 1);
+                Assert.Equal(i, TestServer.Choose(TestServer.LogIn(port, "player" + i), 1).Gamers.Count);
+                one.Receive(Command.AddGamerConfirm);
             }
+            one.Receive(Command.GameStart);
             var sixth = TestServer.LogIn(port, "six");
             sixth.Send(Command.ChooseGame, new Identifier() { Id = 1 });
             Assert.Equal("six", Assert.Single(TestServer.Choose(sixth, 0).Gamers).Login);
+            // Ready after the start neither starts the game again nor gives the turn back to player 1.
+            one.Send(Command.UserIsReady);
+            one.Send(Command.StepPlayerNotify);
+            Assert.Equal(2, one.Receive<Identifier>(Command.StepPlayerNotify).Id);
+            two.Send(Command.UserIsReady);
+            two.Send(Command.StepPlayerNotify);
+            Assert.Equal(3, one.Receive<Identifier>(Command.StepPlayerNotify).Id);
         }
 
         [Fact]
