@@ -201,11 +201,11 @@ namespace ServerLogic
             if (ListOfTheUsers.Count > 0)
             {
 
-                byte[] DeletePlayer = _serializer.Serialize(new Identifier() { Id = deletedUser.UserID });
+                byte[] deletedID = _serializer.Serialize(new Identifier() { Id = deletedUser.UserID });
                 GamersInfo.Remove(GamersInfo.Find(gam => gam.Id == deletedUser.UserID));
                 for (int i = 0; i < ListOfTheUsers.Count; i++)
                 {
-                    ListOfTheUsers[i].Send(Command.UserDisconnect, DeletePlayer);
+                    ListOfTheUsers[i].Send(Command.UserDisconnect, deletedID);
                 }
 
                 for (int i = 0; i < MapOfTheGame.LengthOfTheMap; i++)
@@ -692,7 +692,7 @@ namespace ServerLogic
 
                 // Defender count is taken before any units leave the source tile. The combat
                 // branches below compare against this snapshot.
-                int moveFrom = MapOfTheGame.GetTile(x2, y2).ListOfUnits.Count;
+                int defenders = MapOfTheGame.GetTile(x2, y2).ListOfUnits.Count;
                 for (int i = 0; i < count; i++)
                 {
                     // Removes indices count-1 down to 0, which are the first count units of the
@@ -713,24 +713,24 @@ namespace ServerLogic
                     // the defenders are cleared, the tile passes to userID, and 1 unit lands in
                     // ListOfMovedUnits. With 2 against 2, both sides are wiped out and the tile
                     // keeps its owner. With 2 against 5, the defender keeps 3.
-                    if (count > moveFrom)
+                    if (count > defenders)
                     {
                         MapOfTheGame.GetTile(x2, y2).ListOfUnits.Clear();
                         MapOfTheGame.GetTile(x2, y2).UserID = userID;
-                        for (int i = 0; i < count - moveFrom; i++)
+                        for (int i = 0; i < count - defenders; i++)
                         {
                             MapOfTheGame.GetTile(x2, y2).ListOfMovedUnits.Add(new Unit());
                         }
                     }
-                    if (count == moveFrom)
+                    if (count == defenders)
                     {
                         MapOfTheGame.GetTile(x2, y2).ListOfUnits.Clear();
                     }
-                    if (moveFrom > count)
+                    if (defenders > count)
                     {
                         for (int i = 0; i < count; i++)
                         {
-                            MapOfTheGame.GetTile(x2, y2).ListOfUnits.RemoveAt(moveFrom - i - 1);
+                            MapOfTheGame.GetTile(x2, y2).ListOfUnits.RemoveAt(defenders - i - 1);
                         }
                     }
                 }
@@ -840,7 +840,7 @@ namespace ServerLogic
         public void DropDrillTiles(int i, int j)
         {
             int ID =  MapOfTheGame.GetTile(i, j).UserID ;
-            var asd = ListOfTheUsers.Find(ff => ff.UserID == ID);
+            var owner = ListOfTheUsers.Find(ff => ff.UserID == ID);
 
             // The drill tile itself is mined first. If its level is above 0, it drops by one and
             // pays 2. If it is already at 0, the drill and the tile's ownership are removed, and
@@ -848,7 +848,7 @@ namespace ServerLogic
             if (MapOfTheGame.GetTile(i, j).LevelOfTheTile > 0)
             {
                 MapOfTheGame.GetTile(i, j).LevelOfTheTile -= 1;
-                asd.UserMoney += 2;
+                owner.UserMoney += 2;
             }
             else
             {
@@ -870,7 +870,7 @@ namespace ServerLogic
                         { 
                             MapOfTheGame.GetTile(i - 1, j - 1).UserID = 0;
                         }
-                        asd.UserMoney += 2;
+                        owner.UserMoney += 2;
                     }
                     if (IsOnMap(i - 1, j) && MapOfTheGame.GetTile(i - 1, j).LevelOfTheTile > 0)
                     {
@@ -879,7 +879,7 @@ namespace ServerLogic
                         {
                             MapOfTheGame.GetTile(i - 1, j).UserID = 0;
                         }
-                        asd.UserMoney += 2;
+                        owner.UserMoney += 2;
                     }
                     if (IsOnMap(i, j - 1) && MapOfTheGame.GetTile(i, j - 1).LevelOfTheTile > 0)
                     {
@@ -888,7 +888,7 @@ namespace ServerLogic
                         {
                             MapOfTheGame.GetTile(i, j - 1).UserID = 0;
                         }
-                        asd.UserMoney += 2;
+                        owner.UserMoney += 2;
                     }
                     if (IsOnMap(i, j + 1) && MapOfTheGame.GetTile(i, j + 1).LevelOfTheTile > 0)
                     {
@@ -897,7 +897,7 @@ namespace ServerLogic
                         {
                             MapOfTheGame.GetTile(i, j+1).UserID = 0;
                         }
-                        asd.UserMoney += 2;
+                        owner.UserMoney += 2;
                     }
                     if (IsOnMap(i + 1, j - 1) && MapOfTheGame.GetTile(i + 1, j - 1).LevelOfTheTile > 0)
                     {
@@ -906,7 +906,7 @@ namespace ServerLogic
                         {
                             MapOfTheGame.GetTile(i + 1, j - 1).UserID = 0;
                         }
-                        asd.UserMoney += 2;
+                        owner.UserMoney += 2;
                     }
                     if (IsOnMap(i + 1, j) && MapOfTheGame.GetTile(i + 1, j).LevelOfTheTile > 0)
                     {
@@ -915,7 +915,7 @@ namespace ServerLogic
                         {
                             MapOfTheGame.GetTile(i + 1, j).UserID = 0;
                         }
-                        asd.UserMoney += 2;
+                        owner.UserMoney += 2;
                     }
                 }
                 else
@@ -927,7 +927,7 @@ namespace ServerLogic
                         {
                             MapOfTheGame.GetTile(i-1, j).UserID = 0;
                         }
-                        asd.UserMoney += 2;
+                        owner.UserMoney += 2;
                     }
                     if (IsOnMap(i-1, j+1) && MapOfTheGame.GetTile(i-1, j+1).LevelOfTheTile > 0)
                     {
@@ -936,7 +936,7 @@ namespace ServerLogic
                         {
                             MapOfTheGame.GetTile(i-1, j+1).UserID = 0;
                         }
-                        asd.UserMoney += 2;
+                        owner.UserMoney += 2;
                     }
                     if (IsOnMap(i, j - 1) && MapOfTheGame.GetTile(i, j - 1).LevelOfTheTile > 0)
                     {
@@ -945,7 +945,7 @@ namespace ServerLogic
                         {
                             MapOfTheGame.GetTile(i, j-1).UserID = 0;
                         }
-                        asd.UserMoney += 2;
+                        owner.UserMoney += 2;
                     }
                     if (IsOnMap(i, j + 1) && MapOfTheGame.GetTile(i, j + 1).LevelOfTheTile > 0)
                     {
@@ -954,7 +954,7 @@ namespace ServerLogic
                         {
                             MapOfTheGame.GetTile(i, j+1).UserID = 0;
                         }
-                        asd.UserMoney += 2;
+                        owner.UserMoney += 2;
                     }
                     if (IsOnMap(i + 1, j) && MapOfTheGame.GetTile(i + 1, j).LevelOfTheTile > 0)
                     {
@@ -963,7 +963,7 @@ namespace ServerLogic
                         {
                             MapOfTheGame.GetTile(i+1, j).UserID = 0;
                         }
-                        asd.UserMoney += 2;
+                        owner.UserMoney += 2;
                     }
                     if (IsOnMap(i+1, j+1) && MapOfTheGame.GetTile(i+1, j+1).LevelOfTheTile > 0)
                     {
@@ -972,7 +972,7 @@ namespace ServerLogic
                         {
                             MapOfTheGame.GetTile(i+1, j+1).UserID = 0;
                         }
-                        asd.UserMoney += 2;
+                        owner.UserMoney += 2;
                     }
 
                 }
