@@ -77,7 +77,7 @@ namespace ServerLogic
 
                 var answer = new ChooseGameConfirm();
 
-                GamersInfo.Add(new GamerInfo() { Id = user.UserID, Login = user.UserName, Money = 30 });
+                GamersInfo.Add(new GamerInfo() { Id = user.UserID, Login = user.UserName, Money = MONEYUSER });
                 user.UserMoney = MONEYUSER;
 
 
@@ -134,9 +134,7 @@ namespace ServerLogic
             newUser.UserGame = this;
             ListOfTheUsers.Add(newUser);
             
-            _serializer.Serialize(new Identifier() { Id = newUser.UserID });
-        
-            var gamer = new GamerInfo() { Id = newUser.UserID, Money = 30, Login = newUser.UserName };
+            var gamer = new GamerInfo() { Id = newUser.UserID, Money = MONEYUSER, Login = newUser.UserName };
             GamersInfo.Add(gamer);
             newUser.UserMoney = MONEYUSER;
             // Count-1 leaves out the newcomer, so only the players already present are told about
